@@ -138,6 +138,7 @@ namespace vs.com.galretro.dds.util.websocket
         {
             // 取得共享變數
             DDSHelper.IDCIConfiguration = idcic;
+            DDSHelper.IDCILog = idcil;
 
             Console.Out.WriteLine("你好, 這是 websocket-sharp 的 dds-module");
 
@@ -176,7 +177,7 @@ namespace vs.com.galretro.dds.util.websocket
             } else
             {
                 m_httpsv = new HttpServer(DDSHelper.BindList);
-                m_httpsv.RootPath = DDSHelper.HTTPDocumentRootPath;
+                m_httpsv.DocumentRootPath = DDSHelper.HTTPDocumentRootPath;
                 m_httpsv.OnGet += (sender, e) => {
                     var req = e.Request;
                     var res = e.Response;
