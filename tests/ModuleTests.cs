@@ -60,6 +60,7 @@ namespace vs.tests
             {
                 EntryPoint.stop();
                 Assert.True(StartThread.Join(10000), "start() did not return after stop()");
+                Directory.Delete(Root, true);
             }
         }
 
@@ -288,6 +289,7 @@ namespace vs.tests
             Assert.Equal(DDSHelper.ServerType.HTTP, fnParse("http"));
             Assert.Equal(DDSHelper.ServerType.HTTP, fnParse("1"));
             Assert.Equal(DDSHelper.ServerType.WEBSOCKET, fnParse("tcp"));
+            File.Delete(sConfigFile);
         }
     }
 }
