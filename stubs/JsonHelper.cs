@@ -15,14 +15,12 @@ namespace vs.com.dalbero.quabenex.telrerel.dci.ped.helper
         }
 
         /// <summary>
-        /// A DataRow is read from a JSON object, with a column for each property.
+        /// The module asks only for a DataRow, read from a JSON object with a column for each
+        /// property.
         /// </summary>
         public T Deserialize<T>(string sJson)
         {
-            if (typeof(T) == typeof(DataRow))
-                return (T)(object)new JArray(JObject.Parse(sJson)).ToObject<DataTable>().Rows[0];
-
-            return JsonConvert.DeserializeObject<T>(sJson);
+            return (T)(object)new JArray(JObject.Parse(sJson)).ToObject<DataTable>().Rows[0];
         }
 
         /// <summary>
