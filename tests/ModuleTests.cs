@@ -132,6 +132,7 @@ namespace vs.tests
                 WebClient web = new WebClient();
                 Assert.Equal("<p>hi</p>", web.DownloadString(module.Url + "/"));
                 Assert.StartsWith("text/html", web.ResponseHeaders["Content-Type"]);
+                Assert.Equal("<p>hi</p>", web.DownloadString(module.Url + "/index.html?v=2"));
                 Assert.Equal("var a = 1;", web.DownloadString(module.Url + "/app.js"));
                 Assert.StartsWith("application/javascript", web.ResponseHeaders["Content-Type"]);
                 Assert.Equal(new byte[] { 0, 1, 255 }, web.DownloadData(module.Url + "/data.bin"));
@@ -215,6 +216,12 @@ namespace vs.tests
                         jaFirst.Select(jt => (string)jt["tag"]));
                     Assert.All(jaFirst, jt => Assert.Equal(1001, (int)jt["value"]));
                     Assert.All(JArray.Parse(client.Next()), jt => Assert.Equal(1002, (int)jt["value"]));
+
+                    // A later message changes the filter: the push after the one in flight follows it.
+                    client.Socket.Send("{\"event_object\":\"DA-100\"}");
+                    client.Next();
+                    Assert.Equal(new[] { "DA-100.gap1", "DA-100.round1", "DA-100.mode" },
+                        JArray.Parse(client.Next()).Select(jt => (string)jt["tag"]));
                 }
 
                 using (Client client = new Client(module.WsUrl("/FactoryWarRoom")))

@@ -53,7 +53,7 @@ namespace vs.com.galretro.dds.util.websocket
 
             m_wsTest.OnMessage += (sender, e) => Console.WriteLine("[Client] received response message => {0}", e.Data);
 
-            m_wsTest.OnError += (sender, e) => Console.WriteLine("[Client] ERROR={0}, EXP={1}", e.Message, e.Exception.Message);
+            m_wsTest.OnError += (sender, e) => Console.WriteLine("[Client] ERROR={0}, EXP={1}", e.Message, e.Exception?.Message);
 
             m_wsTest.OnClose += (sender, e) => Console.WriteLine("[Client] close connection to server: code={0}, reason={1}", e.Code, e.Reason);
 
@@ -182,9 +182,9 @@ namespace vs.com.galretro.dds.util.websocket
                     var req = e.Request;
                     var res = e.Response;
 
-                    // RawUrl keeps any query string, which then becomes part of the file path
+                    // RawUrl keeps any query string, which is cut off before the file path is
                     // looked up.
-                    var path = req.RawUrl;
+                    var path = req.RawUrl.Split('?')[0];
 
                     if (DDSHelper.IsDebug)
                         Console.WriteLine("client = {0}, path = {1}", req.RemoteEndPoint, path);
@@ -193,8 +193,8 @@ namespace vs.com.galretro.dds.util.websocket
                         path += "index.html";
 
                     byte[] contents;
-                    // A path containing ".." makes TryReadFile throw here rather than answer 404.
-                    if (!TryReadFile(path, out contents)) {
+                    // A path containing ".." would make TryReadFile throw, so it is answered 404.
+                    if (path.IndexOf("..") > -1 || !TryReadFile(path, out contents)) {
                         res.StatusCode = (int)HttpStatusCode.NotFound;
                         return;
                     }

@@ -1,6 +1,7 @@
 using System;
 using System.Net;
 using System.Data;
+using System.Globalization;
 using WebSocketSharp;
 using WebSocketSharp.Server;
 using vs.com.galretro.dds.util.websocket.util;
@@ -21,6 +22,7 @@ namespace vs.com.galretro.dds.util.websocket.service
         private volatile bool m_IsStopped;
         object[] m_aaoDS;
         DataTable m_tbRep;
+        System.Threading.Tasks.Task m_tkPush;
 
         string m_sEventObj;
         int[] m_aiAllowType;
@@ -33,7 +35,7 @@ namespace vs.com.galretro.dds.util.websocket.service
         {
             if (DDSHelper.IsDebug)
                 Console.WriteLine("DGWFactoryWarRoomService.OnError(): client = {0}, EXP={1}\n{2}",
-                   m_ipepClient, e.Exception.Message, e.Exception.StackTrace);
+                   m_ipepClient, e.Exception?.Message, e.Exception?.StackTrace);
         }
 
         protected override void OnClose(CloseEventArgs e)
@@ -60,154 +62,161 @@ namespace vs.com.galretro.dds.util.websocket.service
             this.m_sEventObj = drJSON.Table.Columns.Contains("event_object") ? 
                 drJSON["event_object"].ToString() : null;
 
-            // OnMessage never returns while the socket is open, so this handler's thread is held
-            // by the push loop. A second message starts another loop on the same fields and shares
-            // the toggles and counters.
-            while (!m_IsStopped)
+            // The push loop runs on a task of its own, started by the first message, so OnMessage
+            // returns and a later message only changes the filters that the loop reads. The totals
+            // and toggles stay with the one loop.
+            if (m_tkPush != null)
+                return;
+
+            m_tkPush = System.Threading.Tasks.Task.Factory.StartNew(() =>
             {
-                #region Initiate Result Table
-
-                if (m_tbRep == null)
+                while (!m_IsStopped)
                 {
-                    m_tbRep = new DataTable("Result");
-                    m_tbRep.Columns.Add(new DataColumn("type", Type.GetType("System.Int16")));
-                    m_tbRep.Columns.Add(new DataColumn("tag", Type.GetType("System.String")));
-                    m_tbRep.Columns.Add(new DataColumn("value", Type.GetType("System.Object")));
-                }
-                else
-                    m_tbRep.Clear();
+                    #region Initiate Result Table
 
-                #endregion
-
-                // Both flags flip every pass, so the is_random entries alternate between ERROR on
-                // one push and INFO on the next. Since the flags always flip together, WARNING is
-                // never reached while ERROR wins the tie.
-                m_IsErrorOnOff = !m_IsErrorOnOff;
-                m_IsWarningOnOff = !m_IsWarningOnOff;
-                // The dynamic access works because each entry is an anonymous type with the same
-                // member names. Adding an entry without obj, tag, type, value, is_random or
-                // value_change_mode fails only at run time, when this loop reaches it.
-                foreach (dynamic aoEach in m_aaoDS)
-                {
-                    DataRow drEach = m_tbRep.NewRow();
-                    // filter specified event object first
-                    if (!string.IsNullOrEmpty(m_sEventObj) && aoEach.obj.IndexOf(m_sEventObj) == -1)
-                        continue;
-
-                    // The caption keys the running totals, so two entries with the same obj and
-                    // tag would share one counter.
-                    string sCaption = aoEach.obj + "." + aoEach.tag;
-                    drEach["tag"] = sCaption;
-
-                    DGWFactoryWarRoomService_EventType etEach = DGWFactoryWarRoomService_EventType.INFO;
-                    bool bIsError = false, bIsWarning = false;
-                    // Only entries with is_random set ever become ERROR or WARNING; all others
-                    // stay INFO.
-                    if (this.m_IsErrorOnOff && aoEach.is_random)
-                        bIsError = true;
-
-                    if (this.m_IsWarningOnOff && aoEach.is_random)
-                        bIsWarning = true;
-
-                    if (bIsError)
-                        etEach = DGWFactoryWarRoomService_EventType.ERROR;
-                    else if (bIsWarning)
-                        etEach = DGWFactoryWarRoomService_EventType.WARNING;
-
-                    // filter specified event type secondly
-                    if (m_aiAllowType != null && 
-                        !Array.Exists<int>(m_aiAllowType, x => x == (int)etEach))
-                        continue;
-
-                    // The enum is stored into an Int16 column, so the client receives its numeric
-                    // value.
-                    drEach["type"] = etEach;
-
-                    switch (aoEach.type)
+                    if (m_tbRep == null)
                     {
-                        case DGWFactoryWarRoomService_ValueType.INTEGER:
-                            // For error or warning rows, value is left unset and the row carries
-                            // DBNull.
-                            int newValue = -1;
-                            if (!bIsError && !bIsWarning)
-                            {
-                                switch (aoEach.value_change_mode)
+                        m_tbRep = new DataTable("Result");
+                        m_tbRep.Columns.Add(new DataColumn("type", Type.GetType("System.Int16")));
+                        m_tbRep.Columns.Add(new DataColumn("tag", Type.GetType("System.String")));
+                        m_tbRep.Columns.Add(new DataColumn("value", Type.GetType("System.Object")));
+                    }
+                    else
+                        m_tbRep.Clear();
+
+                    #endregion
+
+                    // The error flag flips every pass and the warning flag every second pass, so the
+                    // is_random entries cycle through ERROR, WARNING, ERROR and INFO, ERROR winning
+                    // when both are set.
+                    m_IsErrorOnOff = !m_IsErrorOnOff;
+                    if (!m_IsErrorOnOff)
+                        m_IsWarningOnOff = !m_IsWarningOnOff;
+                    // The dynamic access works because each entry is an anonymous type with the same
+                    // member names. Adding an entry without obj, tag, type, value, is_random or
+                    // value_change_mode fails only at run time, when this loop reaches it.
+                    foreach (dynamic aoEach in m_aaoDS)
+                    {
+                        DataRow drEach = m_tbRep.NewRow();
+                        // filter specified event object first
+                        if (!string.IsNullOrEmpty(m_sEventObj) && aoEach.obj.IndexOf(m_sEventObj) == -1)
+                            continue;
+
+                        // The caption keys the running totals, so two entries with the same obj and
+                        // tag would share one counter.
+                        string sCaption = aoEach.obj + "." + aoEach.tag;
+                        drEach["tag"] = sCaption;
+
+                        DGWFactoryWarRoomService_EventType etEach = DGWFactoryWarRoomService_EventType.INFO;
+                        bool bIsError = false, bIsWarning = false;
+                        // Only entries with is_random set ever become ERROR or WARNING; all others
+                        // stay INFO.
+                        if (this.m_IsErrorOnOff && aoEach.is_random)
+                            bIsError = true;
+
+                        if (this.m_IsWarningOnOff && aoEach.is_random)
+                            bIsWarning = true;
+
+                        if (bIsError)
+                            etEach = DGWFactoryWarRoomService_EventType.ERROR;
+                        else if (bIsWarning)
+                            etEach = DGWFactoryWarRoomService_EventType.WARNING;
+
+                        // filter specified event type secondly
+                        if (m_aiAllowType != null && 
+                            !Array.Exists<int>(m_aiAllowType, x => x == (int)etEach))
+                            continue;
+
+                        // The enum is stored into an Int16 column, so the client receives its numeric
+                        // value.
+                        drEach["type"] = etEach;
+
+                        switch (aoEach.type)
+                        {
+                            case DGWFactoryWarRoomService_ValueType.INTEGER:
+                                // For error or warning rows, value is left unset and the row carries
+                                // DBNull.
+                                int newValue = -1;
+                                if (!bIsError && !bIsWarning)
                                 {
-                                    case DGWFactoryWarRoomService_ValueChangeMode.INCREMENT:
-                                        // The first pass seeds the total from the entry's string
-                                        // value. With "1000", the first value sent is 1001, then
-                                        // 1002, and so on. Totals live per connection and are
-                                        // never reset.
-                                        if (!this.dicsiValues.ContainsKey(sCaption))
-                                        { this.dicsiValues.Add(sCaption, int.Parse(aoEach.value)); } // init data
-                                        // This is unchecked int arithmetic, so it wraps at
-                                        // int.MaxValue.
-                                        newValue = this.dicsiValues[sCaption] + 1;
-                                        this.dicsiValues[sCaption] = newValue;
-                                        break;
-                                    case DGWFactoryWarRoomService_ValueChangeMode.DECREMENT:
-                                        if (!this.dicsiValues.ContainsKey(sCaption))
-                                        { this.dicsiValues.Add(sCaption, int.Parse(aoEach.value)); }  // init data
-                                        newValue = this.dicsiValues[sCaption] - 1;
-                                        this.dicsiValues[sCaption] = newValue;
-                                        break;
-                                    case DGWFactoryWarRoomService_ValueChangeMode.RANGE:
-                                        // Next(0, 20) adds 0..19, so for "120" the value sent lies
-                                        // in 120..139, with no history kept.
-                                        newValue = int.Parse(aoEach.value) + m_rad.Next(0, 20);
-                                        break;
+                                    switch (aoEach.value_change_mode)
+                                    {
+                                        case DGWFactoryWarRoomService_ValueChangeMode.INCREMENT:
+                                            // The first pass seeds the total from the entry's string
+                                            // value. With "1000", the first value sent is 1001, then
+                                            // 1002, and so on. Totals live per connection and are
+                                            // never reset.
+                                            if (!this.dicsiValues.ContainsKey(sCaption))
+                                            { this.dicsiValues.Add(sCaption, int.Parse(aoEach.value)); } // init data
+                                            // This is unchecked int arithmetic, so it wraps at
+                                            // int.MaxValue.
+                                            newValue = this.dicsiValues[sCaption] + 1;
+                                            this.dicsiValues[sCaption] = newValue;
+                                            break;
+                                        case DGWFactoryWarRoomService_ValueChangeMode.DECREMENT:
+                                            if (!this.dicsiValues.ContainsKey(sCaption))
+                                            { this.dicsiValues.Add(sCaption, int.Parse(aoEach.value)); }  // init data
+                                            newValue = this.dicsiValues[sCaption] - 1;
+                                            this.dicsiValues[sCaption] = newValue;
+                                            break;
+                                        case DGWFactoryWarRoomService_ValueChangeMode.RANGE:
+                                            // Next(0, 20) adds 0..19, so for "120" the value sent lies
+                                            // in 120..139, with no history kept.
+                                            newValue = int.Parse(aoEach.value) + m_rad.Next(0, 20);
+                                            break;
+                                    }
+                                    drEach["value"] = newValue;
                                 }
-                                drEach["value"] = newValue;
-                            }
-                            break;
-                        case DGWFactoryWarRoomService_ValueType.FLOAT:
-                            float newfValue = -1;
-                            if (!bIsError && !bIsWarning)
-                            {
-                                switch (aoEach.value_change_mode)
+                                break;
+                            case DGWFactoryWarRoomService_ValueType.FLOAT:
+                                float newfValue = -1;
+                                if (!bIsError && !bIsWarning)
                                 {
-                                    case DGWFactoryWarRoomService_ValueChangeMode.INCREMENT:
-                                        if (!this.dicsfValues.ContainsKey(sCaption))
-                                        { this.dicsfValues.Add(sCaption, float.Parse(aoEach.value)); }  // init data
-                                        newfValue = this.dicsfValues[sCaption] + 1;
-                                        this.dicsfValues[sCaption] = newfValue;
-                                        break;
-                                    case DGWFactoryWarRoomService_ValueChangeMode.DECREMENT:
-                                        if (!this.dicsfValues.ContainsKey(sCaption))
-                                        { this.dicsfValues.Add(sCaption, float.Parse(aoEach.value)); } // init data
-                                        newfValue = this.dicsfValues[sCaption] - 1;
-                                        this.dicsfValues[sCaption] = newfValue;
-                                        break;
-                                    case DGWFactoryWarRoomService_ValueChangeMode.RANGE:
-                                        // With "30.5", the value sent lies in 30.5..49.5 in whole
-                                        // steps.
-                                        newfValue = float.Parse(aoEach.value) + m_rad.Next(0, 20);
-                                        break;
+                                    switch (aoEach.value_change_mode)
+                                    {
+                                        case DGWFactoryWarRoomService_ValueChangeMode.INCREMENT:
+                                            if (!this.dicsfValues.ContainsKey(sCaption))
+                                            { this.dicsfValues.Add(sCaption, float.Parse(aoEach.value, CultureInfo.InvariantCulture)); }  // init data
+                                            newfValue = this.dicsfValues[sCaption] + 1;
+                                            this.dicsfValues[sCaption] = newfValue;
+                                            break;
+                                        case DGWFactoryWarRoomService_ValueChangeMode.DECREMENT:
+                                            if (!this.dicsfValues.ContainsKey(sCaption))
+                                            { this.dicsfValues.Add(sCaption, float.Parse(aoEach.value, CultureInfo.InvariantCulture)); } // init data
+                                            newfValue = this.dicsfValues[sCaption] - 1;
+                                            this.dicsfValues[sCaption] = newfValue;
+                                            break;
+                                        case DGWFactoryWarRoomService_ValueChangeMode.RANGE:
+                                            // With "30.5", the value sent lies in 30.5..49.5 in whole
+                                            // steps.
+                                            newfValue = float.Parse(aoEach.value, CultureInfo.InvariantCulture) + m_rad.Next(0, 20);
+                                            break;
+                                    }
+                                    drEach["value"] = newfValue;
                                 }
-                                drEach["value"] = newfValue;
-                            }
-                            break;
-                        case DGWFactoryWarRoomService_ValueType.STRING:
-                            // For a string, an error or warning sends an empty value instead of
-                            // DBNull.
-                            drEach["value"] = (bIsError || bIsWarning) ? string.Empty : aoEach.value;
-                            break;
+                                break;
+                            case DGWFactoryWarRoomService_ValueType.STRING:
+                                // For a string, an error or warning sends an empty value instead of
+                                // DBNull.
+                                drEach["value"] = (bIsError || bIsWarning) ? string.Empty : aoEach.value;
+                                break;
+                        }
+
+                        m_tbRep.Rows.Add(drEach);
                     }
 
-                    m_tbRep.Rows.Add(drEach);
+                    // Prepare send datas
+                    string strMessage = ojsHelper.Serialize(m_tbRep);
+
+                    // Send message to client
+                    Send(strMessage);
+
+                    // The one second wait sets the push rate. m_IsStopped is checked only at the top
+                    // of the loop, so a close is noticed within about a second. A Send after a close
+                    // falls in that gap.
+                    System.Threading.Thread.Sleep(1000);
                 }
-
-                // Prepare send datas
-                string strMessage = ojsHelper.Serialize(m_tbRep);
-
-                // Send message to client
-                Send(strMessage);
-
-                // The one second wait sets the push rate. m_IsStopped is checked only at the top
-                // of the loop, so a close is noticed within about a second. A Send after a close
-                // falls in that gap.
-                System.Threading.Thread.Sleep(1000);
-            }
+            }, System.Threading.Tasks.TaskCreationOptions.LongRunning);
         }
         #endregion
 
