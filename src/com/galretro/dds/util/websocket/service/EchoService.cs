@@ -21,10 +21,9 @@ namespace vs.com.galretro.dds.util.websocket.service
                 string sOut = sVal;
                 // With no name in the query, a counter 0, 1, 2… is sent each second instead of the
                 // name.
-                if (sOut == null || sOut == "" || sOut.Length == 0)
+                if (string.IsNullOrEmpty(sOut))
                 {
-                    string s3 = string.Format("計數器: {0}", i);
-                    sOut = s3;
+                    sOut = string.Format("計數器: {0}", i);
                     i++;
                 }
                 Send(sOut);
