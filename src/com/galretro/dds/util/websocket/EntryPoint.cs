@@ -455,7 +455,7 @@ namespace vs.com.galretro.dds.util.websocket.util
         {
             get
             {
-                return (((Dictionary<string, object>)IDCIConfiguration.GlobalParamMap)["IsDebug"].ToString() == "1") ? true : false;
+                return ((Dictionary<string, object>)IDCIConfiguration.GlobalParamMap)["IsDebug"].ToString() == "1";
             }
         }
 
